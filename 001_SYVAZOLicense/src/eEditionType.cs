@@ -1,0 +1,8 @@
+namespace SYVAZO.License {
+    public enum eEditionType {
+        Standard,
+        Professional,
+        Enterprise,
+        Ultimate
+    }
+}

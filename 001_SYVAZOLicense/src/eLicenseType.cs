@@ -1,0 +1,6 @@
+namespace SYVAZO.License {
+    public enum eLicenseType {
+        SingleUser,
+        MultiUser
+    }
+}

@@ -1,0 +1,3 @@
+namespace DocuMasker.Server;
+
+public class SharedResources { }

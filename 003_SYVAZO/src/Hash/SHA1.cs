@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace SYVAZO.Hash
+{
+  /// <summary>
+  /// The static helpers return the SHA-1 digest as uppercase hex with no separators: 40 characters.
+  /// </summary>
+  public class SHA1
+  {
+    public static string CalculateHash(FileInfo fInfo)
+    {
+      return CalculateHash(fInfo.FullName);
+    }
+
+    public static string CalculateHash(string path)
+    {
+      using (FileStream stream = File.OpenRead(path))
+      {
+        return CalculateHash(stream);
+      }
+    }
+
+    public static string CalculateHash(byte[] data)
+    {
+      using (SHA1CryptoServiceProvider cryptoProvider = new SHA1CryptoServiceProvider())
+      {
+        return BitConverter.ToString(cryptoProvider.ComputeHash(data)).ToUpper().Replace("-", "");
+      }
+    }
+    
+    /// <summary>
+    /// Reads from the current stream position to the end; the stream is neither rewound nor closed.
+    /// </summary>
+    public static string CalculateHash(Stream data)
+    {
+      using (SHA1CryptoServiceProvider cryptoProvider = new SHA1CryptoServiceProvider())
+      {
+        return BitConverter.ToString(cryptoProvider.ComputeHash(data)).ToUpper().Replace("-", "");
+      }
+    }
+  }
+}
