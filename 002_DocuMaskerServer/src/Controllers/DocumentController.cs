@@ -4,7 +4,7 @@ using DocuMasker.Server.Utilities;
 using DocuMasker.Document;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using R2BCORE.JSON;
+using SYVAZO.JSON;
 
 namespace DocuMasker.Server.Controllers;
 
@@ -160,7 +160,7 @@ public class DocumentController : Controller
         await Request.Body.CopyToAsync(bodyStream);
         bodyStream.Position = 0;
 
-        var sha1 = R2BCORE.Hash.SHA1.CalculateHash(bodyStream);
+        var sha1 = SYVAZO.Hash.SHA1.CalculateHash(bodyStream);
         bodyStream.Position = 0;
 
         var pdfBytes = Array.Empty<byte>();

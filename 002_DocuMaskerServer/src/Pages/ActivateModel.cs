@@ -5,12 +5,12 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using R2BCORE.JSON;
+using SYVAZO.JSON;
 using DocuMasker.Server.Utilities;
 
 namespace DocuMasker.Server.Pages;
 
-public class ActivateModel : BasePage
+public partial class ActivateModel : BasePage
 {
     public const string KeyOneTime = "onetime";
     public ActivateModel(IServiceProvider serviceProvider, IStringLocalizer<SharedResources> stringLocalizer, ILogger<ActivateModel> logger, IConfiguration configuration) : 

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Net;
+using Authorization = DocuMasker.Server.Utilities.Authorization;
 
 namespace DocuMasker.Server.Pages
 {
@@ -104,7 +105,7 @@ namespace DocuMasker.Server.Pages
             {
                 var authorization = new Authorization(Configuration, Request, Response, OperationType.DocuMasker);
                 _hasClientLicense = authorization.IsValidLicense();
-                _hasRuntimeLicense = authorization.CurrentLicenseState != LicenseState.eInvalidMetaData;
+                _hasRuntimeLicense = authorization.CurrentLicenseState != LicenseState.ServerNotLicensed;
                 Logger.LogInformation(authorization.Message("editor"));
             }
             catch (Exception e)

@@ -4,9 +4,9 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using SYVAZO.License;
-using R2BCORE.ReST;
-using R2BCORE.Hash;
-using R2BCORE.JSON;
+using SYVAZO.ReST;
+using SYVAZO.Hash;
+using SYVAZO.JSON;
 
 namespace DocuMasker.Server.Utilities;
 

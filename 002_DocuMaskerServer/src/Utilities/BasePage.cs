@@ -5,8 +5,8 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using R2BCORE.ReST;
-using R2BCORE.JSON;
+using SYVAZO.ReST;
+using SYVAZO.JSON;
 
 namespace DocuMasker.Server.Utilities;
 

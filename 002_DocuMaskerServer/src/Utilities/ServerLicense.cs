@@ -1,9 +1,8 @@
 using System.Net;
 using System.Text;
 using SYVAZO.License;
-using R2BCORE.ReST;
-using R2BCORE.JSON;
-using R2BCORE.IO;
+using SYVAZO.ReST;
+using SYVAZO.JSON;
 using Microsoft.Extensions.Configuration;
 
 namespace DocuMasker.Server.Utilities;
@@ -43,7 +42,7 @@ public class ServerLicense
                 {
                     var lic = new License(Encoding.UTF8.GetBytes(result.GetString(KeyFileXml)));
                     if (lic.IsLicenseFor(ServerLicenseName) && lic.VerifyLicense(false))
-                        new LicenseManager().SaveLicense(lic);
+                        LicenseManager.SaveLicense(lic);
 
                 }
             }
