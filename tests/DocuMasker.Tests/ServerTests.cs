@@ -22,7 +22,7 @@ public class ServerTests : IClassFixture<WebApplicationFactory<DocuMasker.Server
     public ServerTests(WebApplicationFactory<DocuMasker.Server.Program> factory)
     {
         var catalog = Catalog.Value;
-        _factory = factory.WithWebHostBuilder(builder => builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string?>
+        _factory = factory.WithWebHostBuilder(builder => builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string>
         {
             ["Catalog:BeginActivation"] = catalog + "/BeginActivation",
             ["Catalog:EndActivation"] = catalog + "/EndActivation",

@@ -203,7 +203,6 @@ public static class Transform
     /// </summary>
     public static void DemoVersionPdf(Stream pdf, string message)
     {
-        ApplyAsposeLicense();
         EditPages(pdf, (graphics, page) =>
         {
             var width = page.Width.Point - 20;

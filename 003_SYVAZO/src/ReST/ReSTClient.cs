@@ -10,12 +10,12 @@ namespace SYVAZO.ReST
     public class ReSTClient : WebClient
     {
         protected CookieContainer _cookies;
+        protected string _userAgent;
 
         public ReSTClient(CookieContainer cookies, string userAgent)
         {
             _cookies = cookies;
-            Headers[HttpRequestHeader.UserAgent] = userAgent;
-            Headers[HttpRequestHeader.ContentType] = "application/json";
+            _userAgent = userAgent;
         }
 
         public void SetBearerToken(string token)
@@ -29,6 +29,8 @@ namespace SYVAZO.ReST
             if (request is HttpWebRequest http)
             {
                 http.CookieContainer = _cookies;
+                http.UserAgent = _userAgent;
+                http.ContentType = "application/json";
             }
             return request;
         }
