@@ -80,6 +80,11 @@ public class ServerTests : IClassFixture<WebApplicationFactory<DocuMasker.Server
         Assert.Equal("data:image/png", page.GetString("imageType"));
         Assert.Equal(".png", Transform.DetectFileFormat(new MemoryStream(Convert.FromBase64String(page.GetString("base64Content")))));
         Assert.Equal(SYVAZO.Hash.SHA1.CalculateHash(body), json.GetJSONObject("Original").GetString("OriginalSHA1"));
+
+        var png = Path.GetTempFileName();
+        System.Diagnostics.Process.Start("gs", new[] { "-q", "-sDEVICE=pngmono", "-o", png, "-c", "showpage" })!.WaitForExit();
+        var image = await Client().PostAsync("/Document/ToImg", new ByteArrayContent(File.ReadAllBytes(png)));
+        Assert.Single(new JSONObject(await image.Content.ReadAsStringAsync()).GetJSONArray("pages"));
     }
 
     [Fact]
@@ -204,6 +209,9 @@ public class ServerTests : IClassFixture<WebApplicationFactory<DocuMasker.Server
         var empty = await PostForm(client, "/Register?license=X", ("userIdentifier", ""));
         Assert.DoesNotContain("error-message", empty);
         Assert.DoesNotContain("Activation links were sent", empty);
+        var noCode = await PostForm(client, "/Register", ("userIdentifier", "a@example.org"));
+        Assert.DoesNotContain("error-message", noCode);
+        Assert.DoesNotContain("Activation links were sent", noCode);
     }
 
     [Fact]

@@ -106,7 +106,7 @@ public static class Transform
         }
         else if (ImageFormats.Contains(format))
         {
-            if (format != ".png" && format != ".jpg" && format != ".jpeg")
+            if (format != ".jpg" && format != ".jpeg")
             {
                 using var source = new MemoryStream(bytes);
                 using var image = System.Drawing.Image.FromStream(source);
