@@ -35,5 +35,7 @@ public class CsvTests
 
         // a blank cell leaves the column's type to the other rows; a row past maxRows is not read
         Assert.Equal(new[] { CsvColumnDataType.Long, CsvColumnDataType.Long }, CsvUtility.SuggestColumnDatatype("1,\n,2\nx,y", ',', 2));
+        // a later row with more cells adds the columns it lacks
+        Assert.Equal(new[] { CsvColumnDataType.Long, CsvColumnDataType.Text }, CsvUtility.SuggestColumnDatatype("1\n2,x", ','));
     }
 }

@@ -36,6 +36,7 @@ public class JsonTests
         Assert.Equal("Anna", xml.SelectSingleNode("owner").GetString("name"));
         var items = xml.SelectNodes("items");
         Assert.Equal(new object[] { 1L, 2L }, items.Cast<JSONObject>().Select(i => i.Get("id")));
+        Assert.Null(Assert.Single(xml.SelectNodes("owner/name/text()").Cast<object>()));
         Assert.Equal("<x><json>1</json><json>2</json></x>", new JSONXml(new JSONArray().Put(1).Put(2)).ToXml("x").OuterXml);
     }
 
@@ -50,6 +51,8 @@ public class JsonTests
         Assert.Equal(new[] { "Book" }, Texts("items[number(price) > number('10')]/title"));
         Assert.Equal(new[] { "Pen" }, Texts("items[id = '1' and not(\"my key\")]/title"));
         Assert.Equal(new[] { "Book" }, Texts("items[#2]/title"));
+        Assert.Equal(new[] { "Book" }, Texts("items/#2/title"));
+        Assert.Equal(new[] { "Anna" }, new JSONXPathBrowser("[{\"owner\":{\"name\":\"Anna\"}}]").SelectMany("//name").Select(r => r.ToString()));
         Assert.Equal(new[] { "Shop", "Anna", "Pen", "Book" }, Texts("//name | //title"));
         Assert.Equal(new[] { "Shop" }, Texts("owner/../name"));
         Assert.Equal(new[] { "Anna" }, Texts("/owner/name"));

@@ -102,34 +102,10 @@ public class ServerTests : IClassFixture<WebApplicationFactory<DocuMasker.Server
     }
 
     [Fact]
-    public async Task FromImgSendsThePdfByMailWhenTheBodyAsks()
+    public async Task FromImgSendsNoMailInDemoMode()
     {
         var smtp = new TcpListener(IPAddress.Loopback, 0);
         smtp.Start();
-        var received = Task.Run(async () =>
-        {
-            using var connection = await smtp.AcceptTcpClientAsync();
-            var reader = new StreamReader(connection.GetStream());
-            var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-            var text = new StringBuilder();
-            await writer.WriteLineAsync("220 localhost");
-            for (var line = await reader.ReadLineAsync(); line != null && line != "QUIT"; line = await reader.ReadLineAsync())
-            {
-                text.AppendLine(line);
-                if (line.StartsWith("EHLO")) await writer.WriteAsync("250-localhost\r\n250 AUTH PLAIN\r\n");
-                else if (line.StartsWith("AUTH")) await writer.WriteLineAsync("235 accepted");
-                else if (line == "DATA")
-                {
-                    await writer.WriteLineAsync("354 go on");
-                    for (line = await reader.ReadLineAsync(); line != "."; line = await reader.ReadLineAsync()) text.AppendLine(line);
-                    await writer.WriteLineAsync("250 queued");
-                }
-                else await writer.WriteLineAsync("250 ok");
-            }
-            await writer.WriteLineAsync("221 bye");
-            smtp.Stop();
-            return text.ToString();
-        });
         var factory = _factory.WithWebHostBuilder(builder => builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string>
         {
             ["SendMail:Address"] = "127.0.0.1",
@@ -142,12 +118,10 @@ public class ServerTests : IClassFixture<WebApplicationFactory<DocuMasker.Server
             .Put("pages", new JSONArray().Put(new JSONObject().Put("dataUrl", "data:image/png;base64," + Convert.ToBase64String(Pdfs.Png(Pdfs.Text("a"), 20)[0]))))
             .Put("email", new JSONObject().Put("to", "reader@example.org").Put("subject", "Maskat").Put("message", "Här").Put("attachmentName", "Maskat.pdf"));
         var response = await factory.CreateClient().PostAsync("/Document/FromImg", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        var mail = await received.WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.Contains("AUTH PLAIN " + Convert.ToBase64String(Encoding.ASCII.GetBytes("\0user\0secret")), mail);
-        Assert.Contains("RCPT TO:<reader@example.org>", mail);
-        Assert.Contains("Subject: Maskat", mail);
-        Assert.Contains("filename=Maskat.pdf", mail);
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.False(smtp.Pending());
+        smtp.Stop();
+        Assert.DoesNotContain("send-mail", await factory.CreateClient().GetStringAsync("/"));
     }
 
     [Fact]
@@ -198,6 +172,11 @@ public class ServerTests : IClassFixture<WebApplicationFactory<DocuMasker.Server
         Assert.Contains("data-patterns=\"[&quot;(19|20)?\\\\d{6}[-&#x2B;]?\\\\d{4}&quot;]\"", page);
         Assert.Contains($"data-start=\"{Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-start"))}\"", page);
         Assert.DoesNotContain("/SignOut", page);
+
+        var local = Path.GetTempFileName();
+        File.WriteAllText(local, "%PDF-local");
+        Assert.Contains("data-start=\"\"", await Client().GetStringAsync("/?ssd=" + Uri.EscapeDataString(local)));
+        File.Delete(local);
     }
 
     [Fact]

@@ -89,6 +89,11 @@ public class DocumentController : Controller
         var cfg = new CfgDocumentFromImg(Configuration, Request.Query);
 
         var json = new JSONObject(Encoding.UTF8.GetString(bodyStream.ToArray()));
+
+        if (json.OptJSONObject("email") != null && !new Authorization(Configuration, Request, Response, OperationType.DocuMasker).IsValidLicense())
+        {
+            return StatusCode(StatusCodes.Status403Forbidden, "Sending mail is only available to licensed users.");
+        }
         
         Transform.ApplyAsposeLicense();
 

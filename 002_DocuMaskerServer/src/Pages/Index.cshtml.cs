@@ -114,19 +114,20 @@ namespace DocuMasker.Server.Pages
             }
         }
 
-        /// <returns>empty if no session data file url request parameter is available</returns>
+        /// <returns>empty if no http or https session data file url request parameter is available</returns>
         public string StartDocument()
         {
             string strStartDocument;
             var reqSessionDataFileKey = Request.Query["ssd"];
-            if (!string.IsNullOrWhiteSpace(reqSessionDataFileKey))
+            if (!string.IsNullOrWhiteSpace(reqSessionDataFileKey) && Uri.TryCreate(reqSessionDataFileKey, UriKind.Absolute, out var sessionDataUri)
+                && (sessionDataUri.Scheme == Uri.UriSchemeHttp || sessionDataUri.Scheme == Uri.UriSchemeHttps))
             {
                 using (WebClient client = new WebClient())
                 {
                     client.Proxy = null;
                     client.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-                    client.UseDefaultCredentials = true; 
-                    strStartDocument = Convert.ToBase64String(client.DownloadData(reqSessionDataFileKey));
+                    client.UseDefaultCredentials = false; 
+                    strStartDocument = Convert.ToBase64String(client.DownloadData(sessionDataUri));
                 }
             }
             else

@@ -124,12 +124,12 @@ namespace SYVAZO.CSV
                     return;
                 }
 
-                // Columns are created only from the first row read after skipping; a later row
-                // with more cells than that throws from ElementAt.
+                // Columns are created from the first row read after skipping; a later row with more
+                // cells adds the columns it lacks.
                 bool isFirstRow = (columnTypes.Count == 0);
                 for (int i = 0; i < cells.Count; i++)
                 {
-                    if ( isFirstRow )
+                    if ( isFirstRow || i >= columnTypes.Count )
                     {
                         columnTypes.AddLast(new ColumnType());
                     }

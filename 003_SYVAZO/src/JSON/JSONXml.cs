@@ -20,8 +20,8 @@ public class JSONXml
     
     protected object _json;
     /// <summary>
-    /// Keyed by element instance. Every ToXml call builds new elements and adds entries for them
-    /// here.
+    /// Keyed by element instance. ToXml empties it, then adds an entry for each object element it
+    /// builds.
     /// </summary>
     protected Dictionary<XmlElement,JSONObject> _objectMap=new Dictionary<XmlElement,JSONObject>();
     protected string _arrayElementName=DefaultArrayElementName;
@@ -178,6 +178,7 @@ public class JSONXml
     /// </summary>
     public XmlDocument ToXml(string documentElementLocalName=DefaultDocumentElementName)
     {
+        _objectMap.Clear();
         if (_json is JSONObject)
             return ToXml(_json as JSONObject, documentElementLocalName);
         else
@@ -201,7 +202,7 @@ public class JSONXml
         foreach(XmlNode node in nodes)
         {
             // Non-object matches still add a null, so the result keeps one entry per matched node.
-            if (_objectMap.ContainsKey(node as XmlElement))
+            if (node is XmlElement && _objectMap.ContainsKey(node as XmlElement))
                 array.Put(_objectMap[node as XmlElement]);            
             else
                 array.Put((string)null);                

@@ -45,7 +45,7 @@ namespace SYVAZO.Utilities
             // Exception, every deeper one InnerException.
             do
             {
-                l.Add($"{header}: {ex.Message}, {(string.IsNullOrWhiteSpace(ex.StackTrace) ? "" : ", StackTrace:")} {ex.StackTrace}");
+                l.Add($"{header}: {ex.Message}{(string.IsNullOrWhiteSpace(ex.StackTrace) ? "" : ", StackTrace: " + ex.StackTrace)}");
 
                 ex = ex.InnerException;
                 header = "InnerException";

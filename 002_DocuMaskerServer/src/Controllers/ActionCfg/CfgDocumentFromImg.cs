@@ -32,9 +32,9 @@ public class CfgDocumentFromImg : CfgBase
         {
             foreach (var page in pages.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
-                if (result.Count < MaxPages)
+                if (result.Count < MaxPages && int.TryParse(page.Trim(), out var number))
                 {
-                    result.Add(Convert.ToInt32(page.Trim()));
+                    result.Add(number);
                 }
             }
         }

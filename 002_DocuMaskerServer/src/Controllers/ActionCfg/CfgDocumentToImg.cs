@@ -26,9 +26,9 @@ public class CfgDocumentToImg : CfgBase
         {
             foreach (var page in pages.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
-                if (result.Count < MaxPages)
+                if (result.Count < MaxPages && int.TryParse(page.Trim(), out var number))
                 {
-                    result.Add(Convert.ToInt32(page.Trim()));
+                    result.Add(number);
                 }
             }
         }

@@ -14,21 +14,24 @@ namespace SYVAZO.JSON.xpath4json
             // The node itself comes first, so results are ordered parent before descendants.
             result.AddRange(base.Evaluate(reference));
 
-            JSONObject current = reference.Value as JSONObject;
-
-            if (current != null)
+            // An array reached directly is expanded, so the members of its objects are descended
+            // into as well.
+            foreach (var node in ObjectOrData(reference))
             {
-                // Only object members are descended into; arrays reached directly are not walked
-                // by this loop.
-                foreach (var key in current.Keys)
-                {
-                    JSONReference child = reference.NewChild(current.Get(key));
+                JSONObject current = node.Value as JSONObject;
 
-                    // ObjectOrData expands each child before recursing, so array entries below an
-                    // object are still visited.
-                    foreach (var firstLevelChild in ObjectOrData(child))
+                if (current != null)
+                {
+                    foreach (var key in current.Keys)
                     {
-                        result.AddRange(this.Evaluate(firstLevelChild));
+                        JSONReference child = node.NewChild(current.Get(key));
+
+                        // ObjectOrData expands each child before recursing, so array entries below an
+                        // object are still visited.
+                        foreach (var firstLevelChild in ObjectOrData(child))
+                        {
+                            result.AddRange(this.Evaluate(firstLevelChild));
+                        }
                     }
                 }
             }

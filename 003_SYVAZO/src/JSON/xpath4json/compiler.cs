@@ -183,7 +183,7 @@ namespace SYVAZO.JSON.xpath4json
 
       public override string ToString()
       {
-        return string.Format($"{TokenType}: {Value}");
+        return $"{TokenType}: {Value}";
       }
 
       public Token(TokenTypes tokenType, string value)
@@ -604,7 +604,7 @@ namespace SYVAZO.JSON.xpath4json
           }
           _stack.Push(new ContainerToken(Compiler.TokenTypes.FILTER, _stack.Pop().Value, children2));
         }
-        else if (_stack.Count > 0 && _stack.Peek().TokenType == Compiler.TokenTypes.HASH)
+        else if (_stack.Count > 0 && _stack.Peek().TokenType == Compiler.TokenTypes.HASH && _stack.Peek().Value == "#")
         {
           if (token.TokenType == Compiler.TokenTypes.NAME)
           {
