@@ -126,10 +126,9 @@ namespace SYVAZO.CSV
 
                 // Columns are created from the first row read after skipping; a later row with more
                 // cells adds the columns it lacks.
-                bool isFirstRow = (columnTypes.Count == 0);
                 for (int i = 0; i < cells.Count; i++)
                 {
-                    if ( isFirstRow || i >= columnTypes.Count )
+                    if ( i >= columnTypes.Count )
                     {
                         columnTypes.AddLast(new ColumnType());
                     }
