@@ -19,13 +19,13 @@ namespace SYVAZO.JSON.xpath4json
     {
       Expression result = Compile(xpath).Link();
 
-      if (!(result is PathExpression))
+      if (!(result is PathExpression path))
       {
         throw new Exception("xpath4json: compiler: expression is not a path expression");
       }
       else
       {
-        return (PathExpression)result;
+        return path;
       }
     }
 
@@ -33,53 +33,53 @@ namespace SYVAZO.JSON.xpath4json
     /// Maps every symbol the tokenizer regex can emit to its token type; a regex match missing from
     /// this map makes Tokenize throw "unknown symbol".
     /// </summary>
-    private static readonly Dictionary<string, Compiler.TokenTypes> _symbols = new Dictionary<string, Compiler.TokenTypes>()
+    private static readonly Dictionary<string, TokenTypes> _symbols = new Dictionary<string, TokenTypes>()
     {
-      { ".", Compiler.TokenTypes.CURRENT },
-      { "..", Compiler.TokenTypes.UP },
-      { "/", Compiler.TokenTypes.DOWN },
-      { "//", Compiler.TokenTypes.RECURSIVE },
-      { "|", Compiler.TokenTypes.UNION },
-      { "@", Compiler.TokenTypes.PIVOT },
-      { "#", Compiler.TokenTypes.HASH },
-      { "(", Compiler.TokenTypes.LEFT_PARENTHESIS },
-      { ")", Compiler.TokenTypes.RIGHT_PARENTHESIS },
-      { "[", Compiler.TokenTypes.LEFT_BRACKET },
-      { "]", Compiler.TokenTypes.RIGHT_BRACKET },
-      { "and", Compiler.TokenTypes.AND },
-      { "or", Compiler.TokenTypes.OR },
-      { "=", Compiler.TokenTypes.EQUAL },
-      { "!=", Compiler.TokenTypes.NOT_EQUAL },
-      { ">=", Compiler.TokenTypes.GTE },
-      { "<=", Compiler.TokenTypes.LTE },
-      { ">", Compiler.TokenTypes.GT },
-      { "<", Compiler.TokenTypes.LT },
-      { "+", Compiler.TokenTypes.ADD },
-      { "-", Compiler.TokenTypes.SUBTRACT },
-      { "*", Compiler.TokenTypes.MULTIPLY },
-      { "div", Compiler.TokenTypes.DIVIDE },
-      { "mod", Compiler.TokenTypes.MODULO }
+      { ".", TokenTypes.CURRENT },
+      { "..", TokenTypes.UP },
+      { "/", TokenTypes.DOWN },
+      { "//", TokenTypes.RECURSIVE },
+      { "|", TokenTypes.UNION },
+      { "@", TokenTypes.PIVOT },
+      { "#", TokenTypes.HASH },
+      { "(", TokenTypes.LEFT_PARENTHESIS },
+      { ")", TokenTypes.RIGHT_PARENTHESIS },
+      { "[", TokenTypes.LEFT_BRACKET },
+      { "]", TokenTypes.RIGHT_BRACKET },
+      { "and", TokenTypes.AND },
+      { "or", TokenTypes.OR },
+      { "=", TokenTypes.EQUAL },
+      { "!=", TokenTypes.NOT_EQUAL },
+      { ">=", TokenTypes.GTE },
+      { "<=", TokenTypes.LTE },
+      { ">", TokenTypes.GT },
+      { "<", TokenTypes.LT },
+      { "+", TokenTypes.ADD },
+      { "-", TokenTypes.SUBTRACT },
+      { "*", TokenTypes.MULTIPLY },
+      { "div", TokenTypes.DIVIDE },
+      { "mod", TokenTypes.MODULO }
     };
 
 
     /* The following tokens and token types represent a path expression. */
-    private static readonly HashSet<Compiler.TokenTypes> _pathTokens = new HashSet<Compiler.TokenTypes>()
+    private static readonly HashSet<TokenTypes> _pathTokens = new HashSet<TokenTypes>()
     {
-      Compiler.TokenTypes.FILTER,
+      TokenTypes.FILTER,
       /* Path.Named */
-      Compiler.TokenTypes.NAME,
+      TokenTypes.NAME,
       /* Path.Current */
-      Compiler.TokenTypes.CURRENT,
+      TokenTypes.CURRENT,
       /* Path.Parent */
-      Compiler.TokenTypes.UP,
+      TokenTypes.UP,
       /* Path.Root */
-      Compiler.TokenTypes.DOWN,
+      TokenTypes.DOWN,
       /* Path.Recursive */
-      Compiler.TokenTypes.RECURSIVE,
+      TokenTypes.RECURSIVE,
       /* Path.Hash */
-      Compiler.TokenTypes.HASH,
+      TokenTypes.HASH,
       /* Path.Pivot */
-      Compiler.TokenTypes.PIVOT
+      TokenTypes.PIVOT
     };
 
 
@@ -324,10 +324,10 @@ namespace SYVAZO.JSON.xpath4json
                 return ret;
               }
             }
-            if (new Token(TokenTypes.NAME, Value).Link() is PathExpression ret2)
+            if (new Token(TokenTypes.NAME, Value).Link() is PathExpression named)
             {
-              ret2.Selector = Children.Count > 0 ? Children[0].Link() : null;
-              return ret2;
+              named.Selector = Children.Count > 0 ? Children[0].Link() : null;
+              return named;
             }
             throw new Exception($"xpath4json: compiler: link: filter {Value} is unknown");
           // A "/" after the first step is a separator and is skipped; only a leading "/" links as
@@ -365,18 +365,18 @@ namespace SYVAZO.JSON.xpath4json
       {
         foreach (Token token in Children)
         {
-          if (token is ContainerToken)
+          if (token is ContainerToken container)
           {
-            ((ContainerToken)token).GroupPathTokens();
+            container.GroupPathTokens();
           }
         }
         List<Token> result = new List<Token>();
         List<Token> temp = new List<Token>();
-        foreach (Token token2 in Children)
+        foreach (Token token in Children)
         {
-          if (_pathTokens.Contains(token2.TokenType))
+          if (_pathTokens.Contains(token.TokenType))
           {
-            temp.Add(token2);
+            temp.Add(token);
             continue;
           }
           if (temp.Count > 0)
@@ -384,7 +384,7 @@ namespace SYVAZO.JSON.xpath4json
             result.Add(new ContainerToken(TokenTypes.PATH, string.Empty, temp));
             temp.Clear();
           }
-          result.Add(token2);
+          result.Add(token);
         }
         if (temp.Count > 0)
         {
@@ -404,9 +404,9 @@ namespace SYVAZO.JSON.xpath4json
       {
         foreach (Token token in Children)
         {
-          if (token is ContainerToken)
+          if (token is ContainerToken container)
           {
-            ((ContainerToken)token).BuildExecutionTree();
+            container.BuildExecutionTree();
           }
         }
         BuildBranches(TokenTypes.UNION);
@@ -541,19 +541,19 @@ namespace SYVAZO.JSON.xpath4json
     /// Turns the flat token list into nested containers with a stack: a closing bracket pops back
     /// to its opener.
     /// </summary>
-    private static Compiler.ExecutionPlan Compile(string xpath)
+    private static ExecutionPlan Compile(string xpath)
     {
-      Stack<Token> _stack = new Stack<Token>();
+      Stack<Token> stack = new Stack<Token>();
       
       // Pops tokens down to the matching opener and returns them in source order; the opener is
       // dropped. Throws when the stack runs out first.
-      List<Token> EnclosedTokens(Compiler.TokenTypes containerStart)
+      List<Token> EnclosedTokens(TokenTypes containerStart)
       {
         List<Token> tokens = new List<Token>();
         
-        while (_stack.Count > 0)
+        while (stack.Count > 0)
         {
-          Token t = _stack.Pop();
+          Token t = stack.Pop();
           
           if (t.TokenType == containerStart)
           {
@@ -572,64 +572,64 @@ namespace SYVAZO.JSON.xpath4json
       {
         if (token.TokenType == TokenTypes.RIGHT_PARENTHESIS)
         {
-          List<Token> children = EnclosedTokens(Compiler.TokenTypes.LEFT_PARENTHESIS);
+          List<Token> children = EnclosedTokens(TokenTypes.LEFT_PARENTHESIS);
           // A name directly before "(" makes the parenthesis a function call; otherwise it is a
           // plain group.
-          if (_stack.Count > 0 && _stack.Peek().TokenType == Compiler.TokenTypes.NAME)
+          if (stack.Count > 0 && stack.Peek().TokenType == TokenTypes.NAME)
           {
-            Token function = _stack.Pop();
-            _stack.Push(new ContainerToken(Compiler.TokenTypes.FUNCTION, function.Value, children));
+            Token function = stack.Pop();
+            stack.Push(new ContainerToken(TokenTypes.FUNCTION, function.Value, children));
           }
           else
           {
-            _stack.Push(new ContainerToken(Compiler.TokenTypes.GROUP, string.Empty, children));
+            stack.Push(new ContainerToken(TokenTypes.GROUP, string.Empty, children));
           }
         }
-        else if (token.TokenType == Compiler.TokenTypes.RIGHT_BRACKET)
+        else if (token.TokenType == TokenTypes.RIGHT_BRACKET)
         {
-          List<Token> children2 = EnclosedTokens(Compiler.TokenTypes.LEFT_BRACKET);
-          if (_stack.Count == 0)
+          List<Token> children = EnclosedTokens(TokenTypes.LEFT_BRACKET);
+          if (stack.Count == 0)
           {
             throw new Exception("xpath4json: compiler: filtering expression must succeed a path expression");
           }
           // A filter attaches only to a single leaf path token, so it takes that token's Value; a
           // second filter on the result is rejected.
-          if (!_pathTokens.Contains(_stack.Peek().TokenType))
+          if (!_pathTokens.Contains(stack.Peek().TokenType))
           {
-            throw new Exception($"xpath4json: compiler: filtering expression does not apply to {_stack.Peek().TokenType}");
+            throw new Exception($"xpath4json: compiler: filtering expression does not apply to {stack.Peek().TokenType}");
           }
-          if (_stack.Peek() is ContainerToken)
+          if (stack.Peek() is ContainerToken)
           {
             throw new Exception("xpath4json: compiler: multi-dimensional filtering expressions are not supported");
           }
-          _stack.Push(new ContainerToken(Compiler.TokenTypes.FILTER, _stack.Pop().Value, children2));
+          stack.Push(new ContainerToken(TokenTypes.FILTER, stack.Pop().Value, children));
         }
-        else if (_stack.Count > 0 && _stack.Peek().TokenType == Compiler.TokenTypes.HASH && _stack.Peek().Value == "#")
+        else if (stack.Count > 0 && stack.Peek().TokenType == TokenTypes.HASH && stack.Peek().Value == "#")
         {
-          if (token.TokenType == Compiler.TokenTypes.NAME)
+          if (token.TokenType == TokenTypes.NAME)
           {
-            _stack.Peek().Value = token.Value;
+            stack.Peek().Value = token.Value;
           }
           else
           {
-            throw new Exception($"xpath4json: compiler: {token.TokenType} not allowed after hash operator, expected {Compiler.TokenTypes.NAME}");
+            throw new Exception($"xpath4json: compiler: {token.TokenType} not allowed after hash operator, expected {TokenTypes.NAME}");
           }
         }
         else
         {
-          _stack.Push(token);
+          stack.Push(token);
         }
       }
       
       List<Token> execPlanTokens = new List<Token>();
       
-      if (_stack.Count == 0)
+      if (stack.Count == 0)
       {
         throw new Exception("xpath4json: compiler: xpath undefined, no statement provided");
       }
       else
       {
-        while (_stack.Count > 0) execPlanTokens.Insert(0, _stack.Pop());
+        while (stack.Count > 0) execPlanTokens.Insert(0, stack.Pop());
       }
       
       // The whole query must start with a path step; a leading operator or string is rejected
@@ -658,13 +658,13 @@ namespace SYVAZO.JSON.xpath4json
       {
         if (!String.IsNullOrWhiteSpace(value))
         {
-          tokens.Add(new Token(Compiler.TokenTypes.NAME, value.Trim()));
+          tokens.Add(new Token(TokenTypes.NAME, value.Trim()));
         }
       }
 
       foreach (Token token in Unquote(xpath))
       {
-        if (token.TokenType != Compiler.TokenTypes.XPATH)
+        if (token.TokenType != TokenTypes.XPATH)
         {
           tokens.Add(token);
         }
@@ -710,67 +710,67 @@ namespace SYVAZO.JSON.xpath4json
     private static IList<Token> Unquote(string xpath)
     {
       List<Token> tokens = new List<Token>();
-      Token token = new Token(Compiler.TokenTypes.XPATH, string.Empty);
+      Token token = new Token(TokenTypes.XPATH, string.Empty);
       bool openQuoteDouble = false;
       bool openQuoteSingle = false;
       bool openQuoteEscape = false;
 
-      foreach (char c2 in xpath)
+      foreach (char c in xpath)
       {
         if (openQuoteEscape)
         {
-          token.Value += c2.ToString();
+          token.Value += c;
           openQuoteEscape = false;
         }
         else if (openQuoteDouble)
         {
-          if (c2 == '\\')
+          if (c == '\\')
           {
             openQuoteEscape = true;
           }
-          else if (c2 == '"')
+          else if (c == '"')
           {
             tokens.Add(token);
-            token = new Token(Compiler.TokenTypes.XPATH, string.Empty);
+            token = new Token(TokenTypes.XPATH, string.Empty);
             openQuoteDouble = false;
           }
           else
           {
-            token.Value += c2.ToString();
+            token.Value += c;
           }
         }
         else if (openQuoteSingle)
         {
-          if (c2 == '\\')
+          if (c == '\\')
           {
             openQuoteEscape = true;
           }
-          else if (c2 == '\'')
+          else if (c == '\'')
           {
             tokens.Add(token);
-            token = new Token(Compiler.TokenTypes.XPATH, string.Empty);
+            token = new Token(TokenTypes.XPATH, string.Empty);
             openQuoteSingle = false;
           }
           else
           {
-            token.Value += c2.ToString();
+            token.Value += c;
           }
         }
-        else if (c2 == '"')
+        else if (c == '"')
         {
           tokens.Add(token);
-          token = new Token(Compiler.TokenTypes.NAME, string.Empty);
+          token = new Token(TokenTypes.NAME, string.Empty);
           openQuoteDouble = true;
         }
-        else if (c2 == '\'')
+        else if (c == '\'')
         {
           tokens.Add(token);
-          token = new Token(Compiler.TokenTypes.STRING, string.Empty);
+          token = new Token(TokenTypes.STRING, string.Empty);
           openQuoteSingle = true;
         }
         else
         {
-          token.Value += c2.ToString();
+          token.Value += c;
         }
       }
       tokens.Add(token);
