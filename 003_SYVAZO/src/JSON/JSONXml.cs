@@ -88,10 +88,10 @@ public class JSONXml
     public static bool IsValidXmlElementName(string elementName)
     {
         if (string.IsNullOrEmpty(elementName)) return false;
-        if (!ValidNameStartChar((int)(elementName[0]))) return false;
+        if (!ValidNameStartChar(elementName[0])) return false;
         foreach(char c in elementName)
         {
-            if (!ValidNameChar((int)(c))) return false;
+            if (!ValidNameChar(c)) return false;
         }
         return true;
     }
@@ -106,12 +106,12 @@ public class JSONXml
         string valid="";
         // The replacement itself is returned unchecked.
         if (string.IsNullOrEmpty(elementName)) return replacement;
-        if (!ValidNameStartChar((int)(elementName[0]))) valid+=replacement;
+        if (!ValidNameStartChar(elementName[0])) valid+=replacement;
         else valid+=elementName[0].ToString();
         
         for(int i=1;i<elementName.Length;i++)        
         {
-            if (!ValidNameChar((int)(elementName[i]))) valid+=replacement;
+            if (!ValidNameChar(elementName[i])) valid+=replacement;
             else valid+=elementName[i].ToString();
         }        
         return valid;
@@ -125,20 +125,20 @@ public class JSONXml
     /// </summary>
     protected void Add(XmlNode parentNode, string name, object value)
     {
-        if (value is JSONArray)
+        if (value is JSONArray array)
         {
-            for(int i=0;i<(value as JSONArray).Count;i++)
-                Add(parentNode, name, (value as JSONArray)[i]);
+            for(int i=0;i<array.Count;i++)
+                Add(parentNode, name, array[i]);
                 
             return;
         }
         XmlElement el=parentNode.OwnerDocument.CreateElement(name);
         parentNode.AppendChild(el);
-        if (value is JSONObject)
+        if (value is JSONObject json)
         {
             // Lets SelectSingleNode and SelectNodes return the JSONObject itself.
-            _objectMap.Add(el, (value as JSONObject));
-            IDictionaryEnumerator en=(value as JSONObject).GetEnumerator();
+            _objectMap.Add(el, json);
+            IDictionaryEnumerator en=json.GetEnumerator();
             while(en.MoveNext())
             {
                 Add(el, MakeValidXmlElementName(en.Key as string, Replacement), en.Value);
@@ -179,8 +179,8 @@ public class JSONXml
     public XmlDocument ToXml(string documentElementLocalName=DefaultDocumentElementName)
     {
         _objectMap.Clear();
-        if (_json is JSONObject)
-            return ToXml(_json as JSONObject, documentElementLocalName);
+        if (_json is JSONObject json)
+            return ToXml(json, documentElementLocalName);
         else
             return ToXml(_json as JSONArray, documentElementLocalName);
     }
@@ -202,8 +202,8 @@ public class JSONXml
         foreach(XmlNode node in nodes)
         {
             // Non-object matches still add a null, so the result keeps one entry per matched node.
-            if (node is XmlElement && _objectMap.ContainsKey(node as XmlElement))
-                array.Put(_objectMap[node as XmlElement]);            
+            if (node is XmlElement element && _objectMap.ContainsKey(element))
+                array.Put(_objectMap[element]);            
             else
                 array.Put((string)null);                
         }

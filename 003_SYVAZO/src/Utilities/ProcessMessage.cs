@@ -38,14 +38,14 @@ namespace SYVAZO.Utilities
         {
             _exception = ex;
 
-            var l = new System.Collections.Generic.List<string>();
+            var entries = new System.Collections.Generic.List<string>();
             string header = "Exception";
 
             // The body runs at least once, so ex must not be null; the first entry is labelled
             // Exception, every deeper one InnerException.
             do
             {
-                l.Add($"{header}: {ex.Message}{(string.IsNullOrWhiteSpace(ex.StackTrace) ? "" : ", StackTrace: " + ex.StackTrace)}");
+                entries.Add($"{header}: {ex.Message}{(string.IsNullOrWhiteSpace(ex.StackTrace) ? "" : ", StackTrace: " + ex.StackTrace)}");
 
                 ex = ex.InnerException;
                 header = "InnerException";
@@ -53,7 +53,7 @@ namespace SYVAZO.Utilities
             while (ex != null);
 
             // Entries are joined with CRLF, outermost exception first.
-            _text = string.Join("\r\n", l.ToArray());
+            _text = string.Join("\r\n", entries.ToArray());
         }
     }
 }

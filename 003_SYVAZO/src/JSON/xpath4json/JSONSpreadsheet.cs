@@ -63,8 +63,8 @@ public class JSONSpreadsheet : JSONXPathBrowser
             //Look up the tree to see if a parent object has the field we are looking for...
             JSONReference r=current.Parent;
             while(r!=null && !(r.Value is JSONObject)) r=r.Parent;
-            JSONObject jo2=r?.Value as JSONObject;
-            if (jo2!=null && jo2.Has(xpath))
+            JSONObject parentJson=r?.Value as JSONObject;
+            if (parentJson!=null && parentJson.Has(xpath))
             {
                 references.Add(current.NewChild(current.Value));
                 return references;            

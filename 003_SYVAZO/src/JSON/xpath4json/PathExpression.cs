@@ -38,11 +38,7 @@ public abstract class PathExpression : Expression
         foreach(JSONReference r in ObjectOrData(reference))
         {
             if (Selector==null) list.Add(r);            
-            else
-            {
-                Expression selector=Selector;
-                if (selector!=null && selector.Evaluate(r).Count()>0) list.Add(r);
-            }
+            else if (Selector.Evaluate(r).Count()>0) list.Add(r);
         }
         return list;
     }
@@ -58,8 +54,8 @@ public abstract class PathExpression : Expression
     public override IList<JSONReference> Evaluate(JSONReference reference)
     {
         List<JSONReference> results=new List<JSONReference>();
-        foreach(var r2 in ObjectOrData(reference))
-            results.AddRange(StepInto(r2));
+        foreach(var r in ObjectOrData(reference))
+            results.AddRange(StepInto(r));
         return Proceed(results);
     }
 
@@ -68,13 +64,12 @@ public abstract class PathExpression : Expression
     /// </summary>
     protected IList<JSONReference> Proceed(IList<JSONReference> results)
     {
-        PathExpression next=Next;
-        if (next!=null)
+        if (Next!=null)
         {
-            List<JSONReference> morels=new List<JSONReference>();
-            foreach(JSONReference r3 in results)
-                morels.AddRange(next.Evaluate(r3));            
-            return morels.AsReadOnly();
+            List<JSONReference> nextResults=new List<JSONReference>();
+            foreach(JSONReference r in results)
+                nextResults.AddRange(Next.Evaluate(r));            
+            return nextResults.AsReadOnly();
         }
         
         return results;
