@@ -271,7 +271,7 @@ public class DocumentController : Controller
         var auth = new Authorization(Configuration, Request, Response, OperationType.Marshal);
         if (!auth.IsValidLicense())
         {
-            return Ok($"ToTextAndMetadata is only available to licensed users.");
+            return Ok("ToTextAndMetadata is only available to licensed users.");
         }
 
         await using var bodyStream = new MemoryStream();

@@ -21,12 +21,12 @@ public partial class ActivateModel : BasePage
         {
             if (!string.IsNullOrWhiteSpace(Request.Query[KeyOneTime]))
             {
-                var auth = new Server.Utilities.Authorization(Configuration, Request, Response, DocuMasker.Server.Utilities.OperationType.DocuMasker);
+                var auth = new Authorization(Configuration, Request, Response, OperationType.DocuMasker);
                 var json = CheckForErrors(auth.EndActivation(Request.Query[KeyOneTime]));
                 if (!HasError)
                 {
                     auth.DeleteAuthorizationCookie();
-                    auth.SetAuthorizationCookie(json.GetString(DocuMasker.Server.Utilities.Authorization.KeyToken), 525600);
+                    auth.SetAuthorizationCookie(json.GetString(Authorization.KeyToken), 525600);
                     Logger.LogInformation(string.Format("{0} {1} onetime={2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "EndActivation", Request.Query[KeyOneTime]));
                     Response.Redirect("/");
                 }

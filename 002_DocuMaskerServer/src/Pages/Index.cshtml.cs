@@ -48,9 +48,9 @@ namespace DocuMasker.Server.Pages
         {
             get
             {
-                bool is_configured = (Configuration.GetSection("SendMail").Exists() &&
+                bool isConfigured = (Configuration.GetSection("SendMail").Exists() &&
                     (Configuration.GetSection("SendMail")["SubjectTemplate"] != null));
-                return is_configured ? Configuration.GetSection("SendMail")["SubjectTemplate"] : "";
+                return isConfigured ? Configuration.GetSection("SendMail")["SubjectTemplate"] : "";
             }
         }
 
@@ -58,9 +58,9 @@ namespace DocuMasker.Server.Pages
         {
             get
             {
-                bool is_configured = (Configuration.GetSection("SendMail").Exists() &&
+                bool isConfigured = (Configuration.GetSection("SendMail").Exists() &&
                     (Configuration.GetSection("SendMail")["BodyTemplate"] != null));
-                return is_configured ? Configuration.GetSection("SendMail")["BodyTemplate"] : "";
+                return isConfigured ? Configuration.GetSection("SendMail")["BodyTemplate"] : "";
             }
         }
 
@@ -91,7 +91,7 @@ namespace DocuMasker.Server.Pages
         /// <param name="logger">a logger instance providing logging services</param>
         /// <param name="configuration">access to the configuration settings for the server instance</param>
         public IndexModel(IServiceProvider serviceProvider, IStringLocalizer<SharedResources> stringLocalizer, 
-            Microsoft.Extensions.Logging.ILogger<IndexModel> logger, IConfiguration configuration)
+            ILogger<IndexModel> logger, IConfiguration configuration)
             : base(serviceProvider, stringLocalizer, logger, configuration)
         {
         }
@@ -117,9 +117,8 @@ namespace DocuMasker.Server.Pages
         /// <returns>empty if no http or https session data file url request parameter is available</returns>
         public string StartDocument()
         {
-            string strStartDocument;
-            var reqSessionDataFileKey = Request.Query["ssd"];
-            if (!string.IsNullOrWhiteSpace(reqSessionDataFileKey) && Uri.TryCreate(reqSessionDataFileKey, UriKind.Absolute, out var sessionDataUri)
+            var sessionDataUrl = Request.Query["ssd"];
+            if (!string.IsNullOrWhiteSpace(sessionDataUrl) && Uri.TryCreate(sessionDataUrl, UriKind.Absolute, out var sessionDataUri)
                 && (sessionDataUri.Scheme == Uri.UriSchemeHttp || sessionDataUri.Scheme == Uri.UriSchemeHttps))
             {
                 using (WebClient client = new WebClient())
@@ -127,13 +126,11 @@ namespace DocuMasker.Server.Pages
                     client.Proxy = null;
                     client.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                     client.UseDefaultCredentials = false; 
-                    strStartDocument = Convert.ToBase64String(client.DownloadData(sessionDataUri));
+                    return Convert.ToBase64String(client.DownloadData(sessionDataUri));
                 }
             }
             else
                 return "";
-
-            return strStartDocument;
         }
     }
 
@@ -157,7 +154,7 @@ namespace DocuMasker.Server.Pages
         /// <param name="logger">a logger instance providing logging services</param>
         /// <param name="configuration">access to the configuration settings for the server instance</param>
         public ReactivateModel(IServiceProvider serviceProvider, IStringLocalizer<SharedResources> stringLocalizer,
-            Microsoft.Extensions.Logging.ILogger<ActivateModel> logger, IConfiguration configuration)
+            ILogger<ActivateModel> logger, IConfiguration configuration)
             : base(serviceProvider, stringLocalizer, logger, configuration)
         {
         }
@@ -219,7 +216,7 @@ namespace DocuMasker.Server.Pages
         /// <param name="logger">a logger instance providing logging services</param>
         /// <param name="configuration">access to the configuration settings for the server instance</param>
         public RegisterModel(IServiceProvider serviceProvider, IStringLocalizer<SharedResources> stringLocalizer,
-            Microsoft.Extensions.Logging.ILogger<RegisterModel> logger, IConfiguration configuration)
+            ILogger<RegisterModel> logger, IConfiguration configuration)
             : base(serviceProvider, stringLocalizer, logger, configuration)
         {
         }
@@ -272,7 +269,7 @@ namespace DocuMasker.Server.Pages
         /// <param name="logger">a logger instance providing logging services</param>
         /// <param name="configuration">access to the configuration settings for the server instance</param>
         public SignOutModel(IServiceProvider serviceProvider, IStringLocalizer<SharedResources> stringLocalizer,
-            Microsoft.Extensions.Logging.ILogger<IndexModel> logger, IConfiguration configuration)
+            ILogger<IndexModel> logger, IConfiguration configuration)
             : base(serviceProvider, stringLocalizer, logger, configuration)
         {
         }
